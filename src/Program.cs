@@ -119,10 +119,10 @@ namespace Snake_Multiplayer_Server
 
                 StateObject state = new StateObject(id);
                 state.WorkSocket = socket;
-                socket.BeginReceive(state.Buffer, 0, state.Buffer.Length, 0, new AsyncCallback(OnReceive), state);
 
                 var ip = socket.RemoteEndPoint as IPEndPoint;
                 Log("Przyjęto połączenie od węża " + id + " (" + ip.Address + ")");
+                socket.BeginReceive(state.Buffer, 0, state.Buffer.Length, 0, new AsyncCallback(OnReceive), state);
             }
         }
 
