@@ -266,9 +266,10 @@ namespace Snake_Multiplayer_Server
                     }
                 }
 
+                // With no free spawn the client is refused rather than indexing an empty list.
+                if (availableSpawns.Count == 0) return false;
+
                 Random r = new Random();
-                // r.Next(0) returns 0, so when no spawn is free this indexing throws rather than
-                // SpawnSnake returning false.
                 Tuple<Point, int> spawn = availableSpawns[r.Next(availableSpawns.Count)];
 
                 Point point = spawn.Item1;
