@@ -3,13 +3,14 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Timers;
 
 namespace Snake_Multiplayer_Server
 {
     /// <summary>
     /// Server state is static and shared between the accept loop, socket callbacks and the timer
-    /// thread, with no locking around the snake table or the map.
+    /// thread, which take a lock on the snake table before they touch it or the map.
     /// </summary>
     class Program
     {
@@ -36,7 +37,10 @@ namespace Snake_Multiplayer_Server
             {
                 AcceptConnections();
 
-                SpawnFood();
+                lock (snakes)
+                {
+                    SpawnFood();
+                }
                 
                 Tick();
 
@@ -68,8 +72,8 @@ namespace Snake_Multiplayer_Server
 
             try
             {
-                // Input such as "70000" parses but fails the range check; "abc" throws
-                // FormatException and falls back to the default port.
+                // Input such as "70000" parses but fails the range check; "abc" or "99999999999"
+                // throws and falls back to the default port.
                 int _port = Convert.ToInt32(args[0]);
                 if (_port < 1 || _port > 65535) {
                     Console.WriteLine("Nieprawidłowy port, używanie portu domyślnego, 25137.");
@@ -79,7 +83,7 @@ namespace Snake_Multiplayer_Server
                 port = _port;
                 Console.WriteLine("Używanie portu " + port + ".");
             }
-            catch (System.FormatException)
+            catch (System.Exception e) when (e is System.FormatException || e is System.OverflowException)
             {
                 Console.WriteLine("Nieprawidłowy port, używanie portu domyślnego, 25137.");
             }
@@ -115,7 +119,11 @@ namespace Snake_Multiplayer_Server
                 Socket socket = await listener.AcceptSocketAsync();
                 // The snake is registered before the handshake but stays unaccepted, so it is
                 // neither moved nor sent the map until HandleHandshake accepts it.
-                int id = AddSnake(socket);
+                int id;
+                lock (snakes)
+                {
+                    id = AddSnake(socket);
+                }
 
                 StateObject state = new StateObject(id);
                 state.WorkSocket = socket;
@@ -129,34 +137,43 @@ namespace Snake_Multiplayer_Server
         static void OnReceive(IAsyncResult ar)
         {
             StateObject state = (StateObject)ar.AsyncState;
-            try {
-                // A read of zero bytes yields an empty message, which fails the protocol check and
-                // kicks the snake.
-                int bytesRead = state.WorkSocket.EndReceive(ar);
-                byte[] received = new byte[bytesRead];
-                Array.Copy(state.Buffer, received, bytesRead);
-
-                // Each read is parsed as one whole message; a message split across two reads, or
-                // two messages in one read, breaks the protocol check.
-                ParseMessage(state.ID, Encoding.ASCII.GetString(received));
-
-                // nowy stan
-                StateObject newState = new StateObject(state.ID);
-                newState.WorkSocket = state.WorkSocket;
-                // Throws ObjectDisposedException if ParseMessage has just kicked this snake and
-                // closed the socket, and that catch calls RemoveSnake again, which returns early.
-                newState.WorkSocket.BeginReceive(newState.Buffer, 0, newState.Buffer.Length, 0, new AsyncCallback(OnReceive), newState);
-            }
-            catch (SocketException)
+            lock (snakes)
             {
-                Log("Wąż " + state.ID + " rozłączył się");
-                RemoveSnake(state.ID);
-            }
-            catch (ObjectDisposedException)
-            {
-                Log("Wąż " + state.ID + " rozłączył się");
-                RemoveSnake(state.ID);
+                try {
+                    // A read of zero bytes yields an empty message, which fails the protocol check and
+                    // kicks the snake.
+                    int bytesRead = state.WorkSocket.EndReceive(ar);
+                    byte[] received = new byte[bytesRead];
+                    Array.Copy(state.Buffer, received, bytesRead);
 
+                    // Messages have no delimiter, so a read is cut before each "SMNP|" that does not
+                    // start it; a message split across two reads still breaks the protocol check.
+                    foreach (string message in Regex.Split(Encoding.ASCII.GetString(received), "(?<!^)(?=SMNP\\|)"))
+                    {
+                        // A kick or refusal has removed the snake, and the rest of the read goes with it.
+                        if (!snakes.ContainsKey(state.ID)) break;
+                        ParseMessage(state.ID, message);
+                    }
+
+                    // nowy stan
+                    StateObject newState = new StateObject(state.ID);
+                    newState.WorkSocket = state.WorkSocket;
+                    // Throws ObjectDisposedException if ParseMessage has just kicked this snake and
+                    // closed the socket, and that catch calls RemoveSnake again, which returns early,
+                    // as the lock keeps a new client from taking the id in between.
+                    newState.WorkSocket.BeginReceive(newState.Buffer, 0, newState.Buffer.Length, 0, new AsyncCallback(OnReceive), newState);
+                }
+                catch (SocketException)
+                {
+                    Log("Wąż " + state.ID + " rozłączył się");
+                    RemoveSnake(state.ID);
+                }
+                catch (ObjectDisposedException)
+                {
+                    Log("Wąż " + state.ID + " rozłączył się");
+                    RemoveSnake(state.ID);
+
+                }
             }
         }
 
@@ -312,6 +329,8 @@ namespace Snake_Multiplayer_Server
                 map.SetCharAt(new Point(3, 5), snakes[id].Texture);
                 map.SetCharAt(new Point(3, 4), snakes[id].Texture);
                 map.SetCharAt(new Point(3, 3), snakes[id].Texture);
+                // The fixed spawn may cover the food, which is then placed again.
+                if (!map.ToString().Contains('*')) SpawnFood();
             }
 
             snakes[id].Accepted = true;
@@ -430,9 +449,8 @@ namespace Snake_Multiplayer_Server
 
                 for (int i = 0; i <= topSnake; i++)
                 {
-                    // The killer is whichever snake has the texture found at the collision cell; a
-                    // wall or other character leaves it -1, and then snakes[-1] throws in the log
-                    // line below.
+                    // The killer is whichever snake has the texture found at the collision cell; any
+                    // other character leaves it -1, so the log line below reads the cell itself.
                     if (snakes.ContainsKey(i) && snakes[i].Texture == map.GetCharAt(newHead))
                     {
                         killer = i;
@@ -441,7 +459,7 @@ namespace Snake_Multiplayer_Server
 
                 if (killer != id)
                 {
-                    Log("Wąż " + id + " (" + snakes[id].Texture.ToString() + ") wpadł w węża " + killer + " (" + snakes[killer].Texture.ToString() + ")!");
+                    Log("Wąż " + id + " (" + snakes[id].Texture.ToString() + ") wpadł w węża " + killer + " (" + map.GetCharAt(newHead).ToString() + ")!");
                 } else
                 {
                     Log("Wąż " + id + " (" + snakes[id].Texture.ToString() + ") wpadł w samego siebie!");
@@ -451,6 +469,8 @@ namespace Snake_Multiplayer_Server
                 {
                     map.SetCharAt(p, ' ');
                 }
+                // Others may move onto these cells, which RemoveSnake must not blank again.
+                snakes[id].Points.Clear();
             }
 
             // Without food, length stays equal and the tail is dropped; after food the extra head
@@ -468,17 +488,20 @@ namespace Snake_Multiplayer_Server
 
         static void MoveAllSnakes(Object sender, ElapsedEventArgs e)
         {
-            // Ids up to topSnake are run in order, so lower ids move first and take contested
-            // cells.
-            for (int i = 0; i <= topSnake; i++)
+            lock (snakes)
             {
-                if (snakes.ContainsKey(i) && snakes[i].Accepted && snakes[i].Alive)
+                // Ids up to topSnake are run in order, so lower ids move first and take contested
+                // cells.
+                for (int i = 0; i <= topSnake; i++)
                 {
-                    MoveSnake(i);
+                    if (snakes.ContainsKey(i) && snakes[i].Accepted && snakes[i].Alive)
+                    {
+                        MoveSnake(i);
+                    }
                 }
-            }
 
-            BroadcastMap();
+                BroadcastMap();
+            }
         }
 
         static void SendMap(int id)
@@ -492,15 +515,22 @@ namespace Snake_Multiplayer_Server
             {
                 if (snakes.ContainsKey(i) && snakes[i].Accepted)
                 {
-                    SendMap(i);
+                    try
+                    {
+                        SendMap(i);
+                    }
+                    // A reset connection is removed by its own receive; the others still get the map.
+                    catch (SocketException)
+                    {
+                    }
                 }
             }
         }
 
         static void Tick()
         {
-            // One tick every 150 ms; Elapsed runs on a thread-pool thread and can overlap a slow
-            // previous tick.
+            // One tick every 150 ms; Elapsed runs on a thread-pool thread, and a tick that comes
+            // during a slow previous one waits for its lock.
             System.Timers.Timer timer = new System.Timers.Timer(150);
             // Hook up the Elapsed event for the timer. 
             timer.Elapsed += MoveAllSnakes;

@@ -29,7 +29,8 @@ namespace Snake_Multiplayer_Server
 
         public void Move(Point newLocation)
         {
-            Points.Dequeue();
+            // The tail stays while the snake is shorter than Length, so it grows by one.
+            if (Points.Count >= Length) Points.Dequeue();
             Points.Enqueue(newLocation);
         }
     }

@@ -113,7 +113,6 @@ namespace Snake_Multiplayer_Server.Tests
             {
                 read = stream.Read(buffer, length, buffer.Length - length);
             }
-            Pause();
             return Encoding.ASCII.GetString(buffer, 0, length);
         }
 
@@ -151,16 +150,6 @@ namespace Snake_Multiplayer_Server.Tests
         public void Dispose()
         {
             tcp.Close();
-            Pause();
-        }
-
-        /// <summary>
-        /// Just after a connection ends the server removes its id once more, so a client that comes
-        /// at once and gets that id is removed with it; the tests keep clear of that.
-        /// </summary>
-        private static void Pause()
-        {
-            Thread.Sleep(100);
         }
     }
 
@@ -228,6 +217,11 @@ namespace Snake_Multiplayer_Server.Tests
             client.Send("SMNP|facing|" + (turn + 2) % 4);
             Assert.Equal(turn, client.Tick());
             Assert.Equal(turn, client.Tick());
+
+            // Two messages in one read are both taken: the turn back is ignored, the other turn made.
+            int next = (turn + 1) % 4;
+            client.Send("SMNP|facing|" + (turn + 2) % 4 + "SMNP|facing|" + next);
+            Assert.True(client.Tick() == next || client.Tick() == next);
         }
 
         [Fact]
@@ -297,6 +291,15 @@ namespace Snake_Multiplayer_Server.Tests
                 Assert.DoesNotContain(dead.Texture, dead.Map);
                 Assert.True(alive.Tick() >= 0);
                 Assert.Equal(-1, dead.Tick());
+            }
+
+            // The survivor runs over the dead snake's cells, which its leaving must not blank.
+            int length = alive.Map.Count(c => c == alive.Texture);
+            dead.Dispose();
+            for (int i = 0; i < 2; i++)
+            {
+                alive.Tick();
+                Assert.True(alive.Map.Count(c => c == alive.Texture) >= length);
             }
         }
 
